@@ -672,10 +672,10 @@ namespace SandsweptQuality.Effects
                 if (NetworkServer.active && Content.NuclearSalvo.Active
                     && self is GenericDamageOrb orb && orb.attacker)
                 {
-                    // The orb's attacker is expected to carry a CharacterMaster. Counts come from
-                    // its owner master when there is one, and from the minion's own master when
-                    // the owner has no quality copies.
-                    CharacterMaster? seer = orb.attacker.GetComponent<CharacterMaster>();
+                    // The orb's attacker is the firing body, whose master lives on its own object.
+                    // Counts come from its owner master when there is one, and from the minion's
+                    // own master when the owner has no quality copies.
+                    CharacterMaster? seer = orb.attacker.TryGetComponent(out CharacterBody firer) ? firer.master : null;
                     CharacterMaster owner = seer && seer.minionOwnership && seer.minionOwnership.ownerMaster
                         ? seer.minionOwnership.ownerMaster
                         : seer;

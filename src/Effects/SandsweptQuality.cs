@@ -805,4 +805,360 @@ namespace SandsweptQuality.Effects
             }
         }
     }
+
+    /// <summary>
+    /// Festering Hunger - decay inflicted by a quality owner deals more damage. Sandswept's decay
+    /// index is read by reflection once all content has loaded.
+    /// </summary>
+    internal static class FesteringHunger
+    {
+        private static DotController.DotIndex? _decayIndex;
+
+        public static void Init()
+        {
+            // Read only after all content has loaded so that Sandswept's DoT exists. Until then
+            // every DoT passes through unchanged.
+            RoR2Application.onLoad += () =>
+            {
+                try
+                {
+                    object? index = Type.GetType("Sandswept.DoTs.Decay, Sandswept")
+                        ?.GetField("decayIndex", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
+                    if (index is DotController.DotIndex decay)
+                    {
+                        _decayIndex = decay;
+                    }
+                    else
+                    {
+                        Plugin.Log.LogWarning("Festering Hunger: decay not found in Sandswept; the damage bonus is off.");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogWarning($"Festering Hunger: {ex.Message}; the damage bonus is off.");
+                }
+            };
+
+            On.RoR2.DotController.InflictDot_refInflictDotInfo += InflictDot;
+        }
+
+        private static void InflictDot(On.RoR2.DotController.orig_InflictDot_refInflictDotInfo orig, ref InflictDotInfo info)
+        {
+            try
+            {
+                if (_decayIndex.HasValue && info.dotIndex == _decayIndex.Value && NetworkServer.active
+                    && Content.FesteringHunger.Active && info.attackerObject)
+                {
+                    ItemQualityCounts counts = Content.FesteringHunger.Counts(info.attackerObject.GetComponent<CharacterBody>());
+                    if (counts.TotalQualityCount > 0)
+                    {
+                        // A bonus of 0.60 makes the decay deal 1.6 times its damage.
+                        info.damageMultiplier *= 1f + Q.SumCapped(counts, 0.15f, 0.30f, 0.60f, 1.00f, 2.00f);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Festering Hunger: " + ex);
+            }
+
+            orig(ref info);
+        }
+    }
+
+    /// <summary>
+    /// Millenium - enemies caught in a quality owner's tidal cataclysm are slowed. The cataclysm is
+    /// the blast that is silent, bypasses armor and has no falloff.
+    /// </summary>
+    internal static class Millenium
+    {
+        public static void Init()
+        {
+            // nothing to hook: the blast hook in Hooks calls AfterBlast after every blast
+        }
+
+        public static void AfterBlast(BlastAttack blast, BlastAttack.Result result)
+        {
+            try
+            {
+                DamageType type = blast.damageType.damageType;
+                if (!NetworkServer.active || !Content.Millenium.Active || !blast.attacker || result.hitPoints == null
+                    || !type.HasFlag(DamageType.Silent) || !type.HasFlag(DamageType.BypassArmor)
+                    || blast.falloffModel != BlastAttack.FalloffModel.None)
+                {
+                    return;
+                }
+
+                ItemQualityCounts counts = Content.Millenium.Counts(blast.attacker.GetComponent<CharacterBody>());
+                if (counts.TotalQualityCount <= 0)
+                {
+                    return;
+                }
+
+                int strength = Mathf.RoundToInt(Q.SumCapped(counts, 20f, 30f, 45f, 60f, 80f));
+                float duration = Q.ByHighest(counts, 2f, 2.5f, 3f, 4f);
+                foreach (BlastAttack.HitPoint hit in result.hitPoints)
+                {
+                    HealthComponent? health = hit.hurtBox ? hit.hurtBox.healthComponent : null;
+                    if (health && health.alive)
+                    {
+                        Buffs.ApplyMagnitude(health.body, Buffs.TimeSlowed, strength, duration);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Millenium: " + ex);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Preserved Atoll - quality copies shorten the strike-back's recharge cooldown buff, by up to
+    /// 50%. The buff def is read from Sandswept by reflection once all content has loaded.
+    /// </summary>
+    internal static class PreservedAtoll
+    {
+        private static BuffDef? _cooldownBuff;
+
+        public static void Init()
+        {
+            RoR2Application.onLoad += () =>
+            {
+                try
+                {
+                    _cooldownBuff = Type.GetType("Sandswept.Items.VoidGreens.PreservedAtoll, Sandswept")
+                        ?.GetField("cooldownBuff", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as BuffDef;
+                    if (!_cooldownBuff)
+                    {
+                        Plugin.Log.LogWarning("Preserved Atoll: cooldown buff not found in Sandswept; the recharge cut is off.");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogWarning($"Preserved Atoll: {ex.Message}; the recharge cut is off.");
+                }
+            };
+
+            On.RoR2.CharacterBody.AddTimedBuff_BuffDef_float += AddTimedBuff;
+        }
+
+        private static void AddTimedBuff(On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float orig, CharacterBody self, BuffDef buffDef, float duration)
+        {
+            try
+            {
+                if (_cooldownBuff && buffDef == _cooldownBuff && NetworkServer.active && Content.PreservedAtoll.Active)
+                {
+                    ItemQualityCounts counts = Content.PreservedAtoll.Counts(self);
+                    if (counts.TotalQualityCount > 0)
+                    {
+                        // A 0.35 cut turns a 10 s cooldown buff into 6.5 s.
+                        duration *= 1f - Q.SumCapped(counts, 0.10f, 0.20f, 0.35f, 0.50f, 0.50f);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Preserved Atoll: " + ex);
+            }
+
+            orig(self, buffDef, duration);
+        }
+    }
+
+    /// <summary>
+    /// Makeshift Plate - kills by a quality owner restore part of its plating, which Sandswept's
+    /// plate otherwise never gives back. The plating component is found by reflection.
+    /// </summary>
+    internal static class MakeshiftPlate
+    {
+        private static Type? _platingType;
+        private static FieldInfo? _currentPlating;
+        private static FieldInfo? _maxPlating;
+
+        public static void Init()
+        {
+            _platingType = Type.GetType("Sandswept.Items.Greens.MakeshiftPlate+PlatingManager, Sandswept");
+            _currentPlating = _platingType?.GetField("CurrentPlating", BindingFlags.Instance | BindingFlags.Public);
+            _maxPlating = _platingType?.GetField("MaxPlating", BindingFlags.Instance | BindingFlags.Public);
+            if (_platingType == null || _currentPlating == null || _maxPlating == null)
+            {
+                Plugin.Log.LogWarning("Makeshift Plate: plating not found in Sandswept; the plating refund is off.");
+                return;
+            }
+
+            GlobalEventManager.onCharacterDeathServer += OnCharacterDeath;
+        }
+
+        private static void OnCharacterDeath(DamageReport report)
+        {
+            try
+            {
+                if (!NetworkServer.active || !Content.MakeshiftPlate.Active || report == null || !report.attackerBody)
+                {
+                    return;
+                }
+
+                ItemQualityCounts counts = Content.MakeshiftPlate.Counts(report.attackerBody);
+                Component? plating = counts.TotalQualityCount > 0 ? report.attackerBody.GetComponent(_platingType!) : null;
+                if (!plating)
+                {
+                    return;
+                }
+
+                // 0.04 of 200 max plating restores 8, and plating never rises above its max.
+                float max = (float)_maxPlating!.GetValue(plating);
+                float current = (float)_currentPlating!.GetValue(plating);
+                _currentPlating.SetValue(plating, Mathf.Min(current + max * Q.SumCapped(counts, 0.02f, 0.04f, 0.08f, 0.15f, 0.30f), max));
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Makeshift Plate: " + ex);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Ceremonial Jar - the jar's burst heals its quality owner for a share of the damage it dealt.
+    /// The burst is recognised by Sandswept's jar damage color, read by reflection.
+    /// </summary>
+    internal static class CeremonialJar
+    {
+        private static DamageColorIndex? _jarColor;
+
+        public static void Init()
+        {
+            try
+            {
+                object? color = Type.GetType("Sandswept.Items.Reds.CeremonialJar, Sandswept")
+                    ?.GetField("JarDamageColor", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
+                if (!(color is DamageColorIndex jar))
+                {
+                    Plugin.Log.LogWarning("Ceremonial Jar: jar colour not found in Sandswept; the burst heal is off.");
+                    return;
+                }
+                _jarColor = jar;
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning($"Ceremonial Jar: {ex.Message}; the burst heal is off.");
+                return;
+            }
+
+            GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
+        }
+
+        private static void OnServerDamageDealt(DamageReport report)
+        {
+            try
+            {
+                if (!NetworkServer.active || !Content.CeremonialJar.Active || report?.damageInfo == null
+                    || report.damageInfo.damageColorIndex != _jarColor || !report.attackerBody || !report.attackerBody.healthComponent)
+                {
+                    return;
+                }
+
+                ItemQualityCounts counts = Content.CeremonialJar.Counts(report.attackerBody);
+                if (counts.TotalQualityCount > 0)
+                {
+                    // Healed through Heal, so Red Spring Water still raises it: 0.08 of a 1000 burst heals 80.
+                    report.attackerBody.healthComponent.Heal(report.damageDealt * Q.SumCapped(counts, 0.02f, 0.04f, 0.08f, 0.15f, 0.25f), default);
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Ceremonial Jar: " + ex);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Torn Feather - while a quality owner is airborne it holds Feather Fury, which ends half a
+    /// second after landing.
+    /// </summary>
+    internal static class TornFeather
+    {
+        internal sealed class TornFeatherQualityBehavior : CharacterBody.ItemBehavior
+        {
+            private void FixedUpdate()
+            {
+                try
+                {
+                    // Refreshed every tick in the air, so the last refresh runs out 0.5 s after
+                    // landing.
+                    if (NetworkServer.active && body && body.characterMotor && !body.characterMotor.isGrounded)
+                    {
+                        ItemQualityCounts counts = Content.TornFeather.Counts(body);
+                        Buffs.ApplyMagnitude(body, Buffs.FeatherFury, Mathf.RoundToInt(Q.SumCapped(counts, 10f, 20f, 35f, 60f, 100f)), 0.5f);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogError("Torn Feather: " + ex);
+                }
+            }
+        }
+
+        public static void Init()
+        {
+            CharacterBody.onBodyInventoryChangedGlobal += body =>
+            {
+                try
+                {
+                    if (NetworkServer.active && body && Content.TornFeather.Active)
+                    {
+                        body.AddItemBehavior<TornFeatherQualityBehavior>(Content.TornFeather.Counts(body).TotalQualityCount);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogError("Torn Feather: " + ex);
+                }
+            };
+        }
+    }
+
+    /// <summary>
+    /// Galvanic Cell Shield - activating a quality copy of the equipment gives barrier, a share of
+    /// the user's full combined health by tier.
+    /// </summary>
+    internal static class GalvanicCellShield
+    {
+        public static void Init()
+        {
+            EquipmentSlot.onServerEquipmentActivatedDetailed += OnEquipmentActivated;
+        }
+
+        private static void OnEquipmentActivated(EquipmentSlot slot, EquipmentIndex index, in EquipmentLocation location)
+        {
+            try
+            {
+                EquipmentQualityGroup shield = Content.GalvanicCellShield.EquipmentGroup;
+                if (!NetworkServer.active || !shield || !slot || !slot.characterBody || !slot.characterBody.healthComponent)
+                {
+                    return;
+                }
+
+                // Any quality variant matches by its base equipment index; the tier check then
+                // excludes the plain version.
+                if (QualityCatalog.GetEquipmentIndexOfQuality(index, QualityTier.None) != shield.BaseEquipmentIndex)
+                {
+                    return;
+                }
+                QualityTier tier = QualityCatalog.GetQualityTier(index);
+                if (tier <= QualityTier.None)
+                {
+                    return;
+                }
+
+                // A Rare copy on 500 combined health gives 75 barrier.
+                HealthComponent health = slot.characterBody.healthComponent;
+                health.AddBarrier(health.fullCombinedHealth * Q.ByTier(tier, 0.10f, 0.15f, 0.25f, 0.40f));
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogError("Galvanic Cell Shield: " + ex);
+            }
+        }
+    }
 }

@@ -61,6 +61,16 @@ namespace SandsweptQuality.Tests
 
         public static CharacterBody Enemy(float x = 5f) => Spawn(TeamIndex.Monster, x);
 
+        // An enemy that lives through the damage a test deals it.
+        public static CharacterBody Tough(float x)
+        {
+            var e = Enemy(x);
+            e.baseMaxHealth = 10000f;
+            e.RecalculateStats();
+            e.healthComponent.health = 10000f;
+            return e;
+        }
+
         public static void Give(CharacterBody body, Entry entry, QualityTier tier, int count = 1) =>
             body.inventory.GiveItem(entry.Group.GetItemIndex(tier), count);
 

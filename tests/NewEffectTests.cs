@@ -9,9 +9,7 @@ namespace SandsweptQuality.Tests
     {
         private static float DotDamage(CharacterBody attacker, DotController.DotIndex dot)
         {
-            var victim = Game.Enemy(1000f);
-            victim.baseMaxHealth = victim.healthComponent.health = 10000f;
-            victim.RecalculateStats();
+            var victim = Game.Tough(1000f);
             var info = new InflictDotInfo { victimObject = victim.gameObject, attackerObject = attacker.gameObject, dotIndex = dot, duration = 2f, damageMultiplier = 1f };
             DotController.InflictDot(ref info);
             UnityEngine.Time.Step(1f);
@@ -87,9 +85,7 @@ namespace SandsweptQuality.Tests
             Game.Give(holder, Content.CeremonialJar, QualityTier.Epic);
             holder.baseMaxHealth = 1000f;
             holder.RecalculateStats();
-            var enemy = Game.Enemy();
-            enemy.baseMaxHealth = enemy.healthComponent.health = 10000f;
-            enemy.RecalculateStats();
+            var enemy = Game.Tough(5f);
             Game.Hit(holder, enemy, 1000f, Sandswept.Items.Reds.CeremonialJar.JarDamageColor);
             Assert.Equal(180f, holder.healthComponent.health, 3);
             Game.Hit(holder, enemy, 1000f, DamageColorIndex.Item);

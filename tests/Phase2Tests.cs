@@ -33,15 +33,6 @@ namespace SandsweptQuality.Tests
             }
         }
 
-        private static CharacterBody Tough(float x)
-        {
-            var e = Game.Enemy(x);
-            e.baseMaxHealth = 10000f;
-            e.RecalculateStats();
-            e.healthComponent.health = 10000f;
-            return e;
-        }
-
         private static float Lost(CharacterBody b) => b.maxHealth - b.healthComponent.health;
 
         private static CharacterBody Holder(Entry entry, QualityTier tier = QualityTier.Rare, int count = 1)
@@ -76,7 +67,7 @@ namespace SandsweptQuality.Tests
         {
             var holder = Holder(Content.BleedingWitness);
             var victim = Game.Enemy(0f);
-            var other = Tough(8f);
+            var other = Game.Tough(8f);
             var near = Game.Enemy(10f);
             var chain = Game.Enemy(22f);
             Dot(holder, near, DotIndex.Bleed, 2);
@@ -102,8 +93,8 @@ namespace SandsweptQuality.Tests
         {
             var holder = Holder(Content.SmoulderingDocument);
             var plain = Plain();
-            var a = Tough(0f);
-            var b = Tough(500f);
+            var a = Game.Tough(0f);
+            var b = Game.Tough(500f);
             Dot(holder, a, DotIndex.Burn, total: 100f);
             Dot(plain, b, DotIndex.Burn, total: 100f);
             Assert.Equal(4.8f, Dots(a)[0].timer, 3);
@@ -274,8 +265,8 @@ namespace SandsweptQuality.Tests
         [Fact]
         public void NuclearSalvoRaisesTheOrbAndBlastOfAnOwnersDrone()
         {
-            var boosted = Tough(0f);
-            var plain = Tough(500f);
+            var boosted = Game.Tough(0f);
+            var plain = Game.Tough(500f);
             Salvo(Drone(Holder(Content.NuclearSalvo)), boosted);
             Salvo(Drone(Plain()), plain);
             Assert.Equal(30f + 72f, Lost(boosted), 2);
@@ -287,7 +278,7 @@ namespace SandsweptQuality.Tests
         {
             var drone = Drone(Plain());
             Game.Give(drone, Content.NuclearSalvo, QualityTier.Rare);
-            var enemy = Tough(0f);
+            var enemy = Game.Tough(0f);
             Salvo(drone, enemy);
             Assert.Equal(102f, Lost(enemy), 2);
             new BlastAttack

@@ -89,6 +89,21 @@ namespace SandsweptQuality.Tests
         }
 
         [Fact]
+        public void BleedingWitnessSpreadsBurnAndDecayWithoutTheirBonusesAgain()
+        {
+            var holder = Holder(Content.BleedingWitness);
+            Game.Give(holder, Content.SmoulderingDocument, QualityTier.Rare);
+            Game.Give(holder, Content.FesteringHunger, QualityTier.Epic);
+            var victim = Game.Enemy(0f);
+            var other = Game.Tough(8f);
+            Dot(holder, victim, DotIndex.Burn);
+            Dot(holder, victim, Sandswept.DoTs.Decay.decayIndex);
+            var original = Dots(victim).Select(s => (System.Math.Round(s.timer, 3), System.Math.Round(s.damage, 3))).ToList();
+            Game.Hit(holder, victim, 1000f);
+            Assert.Equal(original, Dots(other).Select(s => (System.Math.Round(s.timer, 3), System.Math.Round(s.damage, 3))));
+        }
+
+        [Fact]
         public void SmoulderingDocumentBurnsLastLongerAndDealMore()
         {
             var holder = Holder(Content.SmoulderingDocument);

@@ -40,6 +40,12 @@ namespace SandsweptQuality.Effects
         private static readonly Dictionary<GameObject, float> _spreadRecipients = new Dictionary<GameObject, float>();
         private static readonly List<GameObject> _stale = new List<GameObject>();
 
+        /// <summary>
+        /// Set while a spread stack is inflicted. Its strength and timer already hold the burn and
+        /// decay bonuses of the original stack, so those hooks leave it as it is.
+        /// </summary>
+        internal static bool Spreading;
+
         public static void Init()
         {
             const BindingFlags fieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -184,7 +190,15 @@ namespace SandsweptQuality.Effects
                                 duration = spread.Timer,
                                 damageMultiplier = multiplier
                             };
-                            DotController.InflictDot(ref info);
+                            Spreading = true;
+                            try
+                            {
+                                DotController.InflictDot(ref info);
+                            }
+                            finally
+                            {
+                                Spreading = false;
+                            }
                         }
 
                         if (longest > 0f)
@@ -313,7 +327,7 @@ namespace SandsweptQuality.Effects
         {
             try
             {
-                if (NetworkServer.active && Content.SmoulderingDocument.Active && info.attackerObject
+                if (NetworkServer.active && Content.SmoulderingDocument.Active && info.attackerObject && !BleedingWitness.Spreading
                     && (info.dotIndex == DotController.DotIndex.Burn || info.dotIndex == DotController.DotIndex.StrongerBurn))
                 {
                     ItemQualityCounts counts = Content.SmoulderingDocument.Counts(info.attackerObject.GetComponent<CharacterBody>());
@@ -847,7 +861,7 @@ namespace SandsweptQuality.Effects
             try
             {
                 if (_decayIndex.HasValue && info.dotIndex == _decayIndex.Value && NetworkServer.active
-                    && Content.FesteringHunger.Active && info.attackerObject)
+                    && Content.FesteringHunger.Active && info.attackerObject && !BleedingWitness.Spreading)
                 {
                     ItemQualityCounts counts = Content.FesteringHunger.Counts(info.attackerObject.GetComponent<CharacterBody>());
                     if (counts.TotalQualityCount > 0)

@@ -98,14 +98,14 @@ namespace SandsweptQuality.Effects
         /// </summary>
         private static void HealthComponent_TakeDamage(On.RoR2.HealthComponent.orig_TakeDamage orig, RoR2.HealthComponent self, RoR2.DamageInfo damageInfo)
         {
-            bool battered = false;
+            bool hadShield = false;
             try
             {
                 if (UnityEngine.Networking.NetworkServer.active && self && damageInfo != null && !damageInfo.rejected && damageInfo.damage > 0)
                 {
                     // Sampled before orig, so the postfix knows the body had shield before this
                     // hit, not after it.
-                    battered = self.shield > 1f;
+                    hadShield = self.shield > 1f;
                     RoR2.CharacterBody attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<RoR2.CharacterBody>() : null;
 
                     // Multipliers compound: 0.8 taken and 1.5 dealt give 1.2.
@@ -131,7 +131,7 @@ namespace SandsweptQuality.Effects
 
             try
             {
-                if (battered && UnityEngine.Networking.NetworkServer.active)
+                if (hadShield && UnityEngine.Networking.NetworkServer.active)
                     PocketPlutonium.AfterDamage(self);
             }
             catch (System.Exception ex)

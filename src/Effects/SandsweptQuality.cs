@@ -689,16 +689,16 @@ namespace SandsweptQuality.Effects
                     // The orb's attacker is the firing body, whose master lives on its own object.
                     // Counts come from its owner master when there is one, and from the minion's
                     // own master when the owner has no quality copies.
-                    CharacterMaster? seer = orb.attacker.TryGetComponent(out CharacterBody firer) ? firer.master : null;
-                    CharacterMaster owner = seer && seer.minionOwnership && seer.minionOwnership.ownerMaster
-                        ? seer.minionOwnership.ownerMaster
-                        : seer;
+                    CharacterMaster? master = orb.attacker.TryGetComponent(out CharacterBody firer) ? firer.master : null;
+                    CharacterMaster owner = master && master.minionOwnership && master.minionOwnership.ownerMaster
+                        ? master.minionOwnership.ownerMaster
+                        : master;
                     ItemQualityCounts counts = Content.NuclearSalvo.Counts(owner);
-                    if (counts.TotalQualityCount <= 0 && owner != seer)
+                    if (counts.TotalQualityCount <= 0 && owner != master)
                     {
-                        counts = Content.NuclearSalvo.Counts(seer);
+                        counts = Content.NuclearSalvo.Counts(master);
                     }
-                    CharacterBody attacker = seer ? seer.GetBody() : null!;
+                    CharacterBody attacker = master ? master.GetBody() : null!;
                     if (counts.TotalQualityCount > 0 && attacker)
                     {
                         float multiplier = 1f + Q.SumCapped(counts, 0.25f, 0.50f, 1.25f, 2.50f, 4.00f);
@@ -779,15 +779,15 @@ namespace SandsweptQuality.Effects
         {
             try
             {
-                EquipmentQualityGroup free = Content.SandSweeper.EquipmentGroup;
-                if (!free || !slot || !slot.characterBody || !slot.characterBody.inventory)
+                EquipmentQualityGroup sweeper = Content.SandSweeper.EquipmentGroup;
+                if (!sweeper || !slot || !slot.characterBody || !slot.characterBody.inventory)
                 {
                     return;
                 }
 
                 // Matches any quality variant of this equipment by comparing base equipment
                 // indices. The tier check below then excludes the plain version.
-                if (QualityCatalog.GetEquipmentIndexOfQuality(index, QualityTier.None) != free.BaseEquipmentIndex)
+                if (QualityCatalog.GetEquipmentIndexOfQuality(index, QualityTier.None) != sweeper.BaseEquipmentIndex)
                 {
                     return;
                 }

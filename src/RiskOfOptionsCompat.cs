@@ -27,10 +27,9 @@ namespace SandsweptQuality
 
             foreach (var entry in Content.All)
             {
-                var cfg = entry.Enabled;
                 // restartRequired matches registration reading each toggle once per content load.
                 ModSettingsManager.AddOption(
-                    new CheckBoxOption(cfg, new CheckBoxConfig { restartRequired = true }),
+                    new CheckBoxOption(entry.Enabled, new CheckBoxConfig { restartRequired = true }),
                     Plugin.PluginGUID, Plugin.PluginName);
             }
         }

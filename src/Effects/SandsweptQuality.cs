@@ -393,7 +393,7 @@ namespace SandsweptQuality.Effects
 
             // The flare blast is recognised by the flare color together with zero base damage and
             // a live attacker. Other blasts with that color are left alone.
-            if (blast.damageColorIndex != _flashColor.Value || blast.baseDamage != 0f || !(bool)blast.attacker)
+            if (blast.damageColorIndex != _flashColor.Value || blast.baseDamage != 0f || !blast.attacker)
             {
                 return;
             }
@@ -708,7 +708,7 @@ namespace SandsweptQuality.Effects
                         _pending = new Pending
                         {
                             Multiplier = multiplier,
-                            Attacker = ((Component)attacker).gameObject,
+                            Attacker = attacker.gameObject,
                             Color = orb.damageColorIndex
                         };
                     }

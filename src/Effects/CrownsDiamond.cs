@@ -1,7 +1,5 @@
 using System;
 using System.Reflection;
-using R2API;
-using R2API.ContentManagement;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,5 +1,4 @@
 using System;
-using R2API.ContentManagement;
 using RoR2;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using R2API.ContentManagement;
 using RoR2;
 using UnityEngine;
 

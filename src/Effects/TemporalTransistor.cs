@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using EntityStates;
-using R2API;
-using R2API.ContentManagement;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
 using RoR2;

@@ -1,6 +1,5 @@
 using System;
 using ItemQualities;
-using R2API.ContentManagement;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -50,13 +50,6 @@ namespace R2API
     }
 }
 
-namespace R2API.ContentManagement
-{
-    public static class R2APIContentManager
-    {
-    }
-}
-
 namespace R2API.Networking
 {
     [Flags]
